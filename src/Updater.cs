@@ -125,7 +125,8 @@ namespace AOODownloader.UpdateUtils
                         targetStream.Flush();
                         targetStream.Close();
                         originStream.Close();
-                        newFiles.Add(file);
+                        lock (newFiles)
+                            newFiles.Add(file);
                     }
                 }, patchFiles.Count);
 
