@@ -40,6 +40,7 @@ namespace AOODownloader.Tests
 
             Directory.CreateDirectory(this.InstallFolder);
             RegistryHelper.GenericWrite(Registry.CurrentUser, "GCLID_SHOTCODE", LEGACY_GCLID, "SOFTWARE", "AOO_GLOBAL");
+            RegistryHelper.WriteValue("GCLID", string.Empty);
             RegistryHelper.WriteValue("DIRECTORY", this.InstallFolder);
 
             using (var server = new CdnServer(this.VersionA))
