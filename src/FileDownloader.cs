@@ -127,7 +127,12 @@ namespace AOODownloader.UpdateUtils
 									}
 								}
 							}
-							// Reached only when the read loop ends without an exception.
+							// A connection closed early can end the loop as the end of the body does.
+							if(BytesReceived<TotalLength)
+							{
+								throw new IOException($"{Url}: {BytesReceived} of {TotalLength} bytes received");
+							}
+							// Reached only when the whole body was read.
 							Process=1;
 							LeftTip="Download finish";
 							RightTip=string.Empty;
@@ -136,7 +141,7 @@ namespace AOODownloader.UpdateUtils
 					}
 					catch(Exception ex)
 					{
-
+						throw;
 					}
 					finally
 					{

@@ -71,6 +71,8 @@ namespace AOODownloader.UpdateUtils
                     {
                         if (downloader.IsCompleted)
                         {
+                            // A failed download fails the whole download with its error.
+                            downloader.RunningTask.GetAwaiter().GetResult();
                             UIProvider.Log($"[{nameof(FileDownloaderMT)}] download finish {downloader.Url}");
                             runningUrls.Remove(downloader.Url);
                             downloader.Dispose();
@@ -82,7 +84,7 @@ namespace AOODownloader.UpdateUtils
                             var url = this._urlGetter(name);
                             var localPath = FileCache.GetCacheFilePath(_hashGetter(name));
                             UIProvider.Log($"[{nameof(FileDownloaderMT)}] downloading\nfile:{name}\nfrom:{url}\nto:{localPath}");
-                            runningUrls.Add(downloader.Url);
+                            runningUrls.Add(url);
                             downloader.StartDownload(url, localPath);
                         }
                     });

@@ -38,7 +38,7 @@ namespace AOODownloader.UpdateUtils
 
         /// <summary>
         /// Blocks until the game mutex can be taken. Abort ends this process with exit code 0,
-        /// Ignore kills every process named ExeName before rechecking, and Retry only rechecks.
+        /// Ignore kills every process of ExeName before rechecking, and Retry only rechecks.
         /// </summary>
         private static void DealWithGameMutex()
         {
@@ -54,7 +54,7 @@ namespace AOODownloader.UpdateUtils
                 }
                 else if (DialogResult.Ignore == result)
                 {
-                    var processs = Process.GetProcessesByName(UpdateManager.ChannelConstants.ExeName);
+                    var processs = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(UpdateManager.ChannelConstants.ExeName));
                     if (null != processs && 0 < processs.Length)
                     {
                         Traversals.Traversal(processs, (process) => { process.Kill(); });
@@ -93,7 +93,15 @@ namespace AOODownloader.UpdateUtils
 
             if (null != _gameMutex)
             {
-                return !_gameMutex.WaitOne(100, false);
+                try
+                {
+                    return !_gameMutex.WaitOne(100, false);
+                }
+                catch (AbandonedMutexException)
+                {
+                    // The game ended without releasing it; the wait still took it.
+                    return false;
+                }
             }
 
             return true;

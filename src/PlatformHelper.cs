@@ -16,7 +16,7 @@ namespace AOODownloader.UpdateUtils
         {
             if (File.Exists(exePath))
             {
-                WinExec(exePath, 1);
+                WinExec($"\"{exePath}\"", 1);
                 System.Environment.Exit(0);
                 return true;
             }

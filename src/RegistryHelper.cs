@@ -26,7 +26,7 @@ namespace AOODownloader.UpdateUtils
                 scheme_shell = scheme.OpenOrCreateKey("shell");
                 scheme_open = scheme_shell.OpenOrCreateKey("Open");
                 scheme_open_command = scheme_open.OpenOrCreateKey("command");
-                scheme_open_command.SetValue(null, exePath + @" %1");
+                scheme_open_command.SetValue(null, $"\"{exePath}\" \"%1\"");
                 return true;
             }
             catch
@@ -76,6 +76,10 @@ namespace AOODownloader.UpdateUtils
                     currentKey = nextKey;
                 }
                 var ret = currentKey.GetValue(path.Last(), string.Empty).ToString();
+                if (1 < path.Length)
+                {
+                    SafeDispose(currentKey);
+                }
                 return ret;
             }
             catch

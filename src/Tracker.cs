@@ -57,8 +57,12 @@ namespace AOODownloader.UpdateUtils
                     await Task.Delay(500);
                 }
 
-                List<string> failData = new List<string>(_messageQueue);
-                _messageQueue.Clear();
+                List<string> failData;
+                lock (_messageQueue)
+                {
+                    failData = new List<string>(_messageQueue);
+                    _messageQueue.Clear();
+                }
                 failData.AddRange(_failData);
                 _failData.Clear();
                 for (int i = 0; i < failData.Count; i++)
@@ -205,7 +209,10 @@ namespace AOODownloader.UpdateUtils
             };
 
             string jsonData = Newtonsoft.Json.JsonConvert.SerializeObject(data);
-            _messageQueue.Enqueue(jsonData);
+            lock (_messageQueue)
+            {
+                _messageQueue.Enqueue(jsonData);
+            }
         }
     }
 }

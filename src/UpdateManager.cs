@@ -48,10 +48,22 @@ namespace AOODownloader.UpdateUtils
             if (savePattern)
                 LocalData.Save();
 
-            Task.Run((Action)UpdateFlow);
+            Task.Run((Func<Task>)UpdateFlow).ContinueWith((flow) =>
+            {
+                UIProvider.Log($"[{nameof(UpdateManager)}.{nameof(UpdateFlow)}] failed: {flow.Exception.GetBaseException()}");
+                System.Windows.Forms.MessageBox.Show(
+                    $"Updating failed: {flow.Exception.GetBaseException().Message}",
+                    "Age of Origins Updater",
+                    System.Windows.Forms.MessageBoxButtons.OK,
+                    System.Windows.Forms.MessageBoxIcon.Error,
+                    System.Windows.Forms.MessageBoxDefaultButton.Button1,
+                    System.Windows.Forms.MessageBoxOptions.DefaultDesktopOnly,
+                    false);
+                Environment.Exit(1);
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
-        private static async void UpdateFlow()
+        private static async Task UpdateFlow()
         {
             LoadLocalData();
             UIProvider.Log($"[{nameof(UpdateManager)}.{nameof(LoadLocalData)}] GCLID={GCLID} LocalRoot={LocalRoot}");

@@ -46,6 +46,7 @@ namespace AOODownloader.UpdateUtils
             {
                 await Task.Delay(120);
             }
+            await downloader.RunningTask;
             downloader.Dispose();
         }
 

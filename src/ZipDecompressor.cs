@@ -92,6 +92,7 @@ namespace AOODownloader.UpdateUtils
             }
             catch
             {
+                throw;
             }
             finally
             {
@@ -185,7 +186,7 @@ namespace AOODownloader.UpdateUtils
 
                             if (!string.IsNullOrEmpty(filePath))
                             {
-                                using (var file = File.OpenWrite(filePath))
+                                using (var file = File.Create(filePath))
                                 {
                                     var bytes = new byte[4096];
                                     int bytesRead;
@@ -223,6 +224,7 @@ namespace AOODownloader.UpdateUtils
             catch
             {
                 Process = 1;
+                throw;
             }
         }
     }

@@ -87,6 +87,7 @@ namespace AOODownloader.UpdateUtils
             }
             catch
             {
+                throw;
             }
             finally
             {
@@ -103,11 +104,12 @@ namespace AOODownloader.UpdateUtils
             RightTip = string.Empty;
 
             var runners = new ZipDecompressor[WorkerCount];
+            var tasks = new Task[WorkerCount];
             Traversals.Traversal(runners, (index, _) =>
             {
                 runners[index] = new ZipDecompressor(ZipPath, FolderPath, WorkerCount, index);
                 runners[index].InternalInit(TotalEntryCount, FileEntryCount, TotalSize);
-                Task.Run(runners[index].UnzipFile);
+                tasks[index] = Task.Run(runners[index].UnzipFile);
             });
 
             bool wait = true;
@@ -123,6 +125,7 @@ namespace AOODownloader.UpdateUtils
                 });
                 Process = process;
             }
+            Task.WaitAll(tasks);
             Process = 1;
             LeftTip = "Decompressing finish";
         }

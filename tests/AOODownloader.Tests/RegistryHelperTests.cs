@@ -9,11 +9,11 @@ namespace AOODownloader.Tests
         [Fact]
         public void UrlSchemeOpensTheExeWithTheLink()
         {
-            Assert.True(RegistryHelper.SetupURLScheme("aootestscheme", "/games/aoo/game.exe"));
+            Assert.True(RegistryHelper.SetupURLScheme("aootestscheme", "/Program Files/aoo/game.exe"));
             var command = RegistryHelper.GenericRead(Registry.ClassesRoot, "aootestscheme", "shell", "Open", "command", string.Empty);
             Registry.ClassesRoot.DeleteSubKeyTree("aootestscheme");
 
-            Assert.Equal("/games/aoo/game.exe %1", command);
+            Assert.Equal("\"/Program Files/aoo/game.exe\" \"%1\"", command);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using AOODownloader.UpdateUtils;
 using Xunit;
@@ -26,6 +27,22 @@ namespace AOODownloader.Tests
                 MutexHelper.PrepareMutex(() => ++calls);
             });
             MutexHelper.Clear();
+
+            Assert.Equal(1, calls);
+        }
+
+        [Fact]
+        public void StartGoesOnWhenTheGameEndedHoldingItsMutex()
+        {
+            Mutex gameMutex = null;
+            var game = new Thread(() => gameMutex = new Mutex(true, "aoorunning"));
+            game.Start();
+            game.Join();
+
+            int calls = 0;
+            MutexHelper.PrepareMutex(() => ++calls);
+            MutexHelper.Clear();
+            gameMutex.Dispose();
 
             Assert.Equal(1, calls);
         }
@@ -61,7 +78,7 @@ namespace AOODownloader.Tests
             while (!done() && watch.ElapsedMilliseconds < 2000)
             {
                 Application.DoEvents();
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
             }
         }
     }

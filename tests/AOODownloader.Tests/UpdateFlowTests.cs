@@ -38,7 +38,9 @@ namespace AOODownloader.Tests
             WriteVersion(this.VersionB, "game B", big, "config v1");
             File.WriteAllText(Path.Combine(this.VersionB, "newdir", "new.txt"), "a file only in B");
 
-            Directory.CreateDirectory(this.InstallFolder);
+            // A longer file left in the folder from before is overwritten whole.
+            Directory.CreateDirectory(Path.Combine(this.InstallFolder, "data", "sub"));
+            File.WriteAllText(Path.Combine(this.InstallFolder, "data", "sub", "config.txt"), "config v0 and more");
             RegistryHelper.GenericWrite(Registry.CurrentUser, "GCLID_SHOTCODE", LEGACY_GCLID, "SOFTWARE", "AOO_GLOBAL");
             RegistryHelper.WriteValue("GCLID", string.Empty);
             RegistryHelper.WriteValue("DIRECTORY", this.InstallFolder);
