@@ -114,7 +114,7 @@ namespace AOODownloader.UpdateUtils
 								if(nowTicks>diffTicks)
 								{
 									Process=BytesReceived*factor;
-									double timeDiff = (double)(nowTicks-lastTicks) * FACTOR;
+									double timeDiff = (nowTicks-lastTicks) * FACTOR;
 									// Bytes since the last refresh divided by elapsed seconds;
 									// 500,000 bytes over 0.2 s gives 2,500,000 bytes/s.
 									AverageSpeed = deltaTicks/timeDiff;

@@ -48,10 +48,9 @@ namespace AOODownloader.UpdateUtils
             if (0 < this._files.Count)
             {
                 const int CONCURRENT_LIMIT = 6;
-                int CONCURRENT_DEFAULT = MultiTaskRunner.DEFAULT_COUNT;
                 // The pool is never larger than the number of queued files. For example, 3 files
                 // with a limit of 6 give 3 downloaders.
-                int concurrentCount = Math.Min(this._files.Count, Math.Min(CONCURRENT_LIMIT, CONCURRENT_DEFAULT));
+                int concurrentCount = Math.Min(this._files.Count, Math.Min(CONCURRENT_LIMIT, MultiTaskRunner.DEFAULT_COUNT));
                 var downloaders = new FileDownloader[concurrentCount];
                 Traversals.Traversal(downloaders, (int index, FileDownloader _) => { downloaders[index] = new FileDownloader(); });
 

@@ -48,7 +48,7 @@ namespace AOODownloader.UpdateUtils
             if (savePattern)
                 LocalData.Save();
 
-            Task.Run((Func<Task>)UpdateFlow).ContinueWith((flow) =>
+            Task.Run(UpdateFlow).ContinueWith((flow) =>
             {
                 UIProvider.Log($"[{nameof(UpdateManager)}.{nameof(UpdateFlow)}] failed: {flow.Exception.GetBaseException()}");
                 System.Windows.Forms.MessageBox.Show(

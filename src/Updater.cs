@@ -191,13 +191,13 @@ namespace AOODownloader.UpdateUtils
             var decompressor = new ZipDecompressorMT(zipPath, _localRoot);
             decompressor.Init();
             UIProvider.ProcessProvider = decompressor;
-            await Task.Run((Action)decompressor.ReadSize);
+            await Task.Run(decompressor.ReadSize);
             UIProvider.Log($"[{nameof(Updater)}.{nameof(DownloadNew)}] " +
                 $"WorkerCount={decompressor.WorkerCount} " +
                 $"TotalEntryCount={decompressor.TotalEntryCount} " +
                 $"FileEntryCount={decompressor.FileEntryCount} " +
                 $"TotalSize={decompressor.TotalSize}");
-            await Task.Run((Action)decompressor.UnzipFile);
+            await Task.Run(decompressor.UnzipFile);
 
             UIProvider.Log($"[{nameof(Updater)}.{nameof(DownloadNew)}] All finish");
         }
