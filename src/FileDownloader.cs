@@ -139,10 +139,6 @@ namespace AOODownloader.UpdateUtils
 							#endregion
 						}
 					}
-					catch(Exception ex)
-					{
-						throw;
-					}
 					finally
 					{
 						if(outStream!=null)

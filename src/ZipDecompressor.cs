@@ -90,10 +90,6 @@ namespace AOODownloader.UpdateUtils
                     UIProvider.Log($"[{nameof(ZipDecompressor)}.ReadZipInfo] zip file {ZipPath} not exist");
                 }
             }
-            catch
-            {
-                throw;
-            }
             finally
             {
                 Process = 1;

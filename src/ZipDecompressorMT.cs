@@ -85,10 +85,6 @@ namespace AOODownloader.UpdateUtils
                     UIProvider.Log($"[{nameof(ZipDecompressor)}.ReadZipInfo] zip file {ZipPath} not exist");
                 }
             }
-            catch
-            {
-                throw;
-            }
             finally
             {
                 Process = 1;
