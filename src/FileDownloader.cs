@@ -88,56 +88,52 @@ namespace AOODownloader.UpdateUtils
 					Stream readStream = null;
 					try
 					{
+						outStream = new FileStream(FilePath,FileMode.Create);
+						readStream = response.GetResponseStream();
+						this.BytesReceived=0;
+
+						// TotalLength is positive here, so this never divides by zero; 4,096
+						// of 8,192 bytes gives Process 0.5.
+						float factor = 1f/TotalLength;
+						long deltaTicks = 0;
+						long lastTicks = DateTime.UtcNow.Ticks;
+						long diffTicks = lastTicks+UPDATESPEEDTICK;
+
+						byte[] buffer = new byte[BUFFERSIZE];
+						int recordCount = 0;
+
+						while(0<(recordCount=readStream.Read(buffer,0,buffer.Length)))
 						{
-							#region file download
-							outStream = new FileStream(FilePath,FileMode.Create);
-							readStream = response.GetResponseStream();
-							this.BytesReceived=0;
+							outStream.Write(buffer,0,recordCount);
+							BytesReceived+=recordCount;
+							deltaTicks+=recordCount;
 
-							// TotalLength is positive here, so this never divides by zero; 4,096
-							// of 8,192 bytes gives Process 0.5.
-							float factor = 1f/TotalLength;
-							long deltaTicks = 0;
-							long lastTicks = DateTime.UtcNow.Ticks;
-							long diffTicks = lastTicks+UPDATESPEEDTICK;
-
-							byte[] buffer = new byte[BUFFERSIZE];
-							int recordCount = 0;
-
-							while(0<(recordCount=readStream.Read(buffer,0,buffer.Length)))
+							long nowTicks = DateTime.UtcNow.Ticks;
+							if(nowTicks>diffTicks)
 							{
-								outStream.Write(buffer,0,recordCount);
-								BytesReceived+=recordCount;
-								deltaTicks+=recordCount;
-
-								long nowTicks = DateTime.UtcNow.Ticks;
-								if(nowTicks>diffTicks)
+								Process=BytesReceived*factor;
+								double timeDiff = (nowTicks-lastTicks) * FACTOR;
+								// Bytes since the last refresh divided by elapsed seconds;
+								// 500,000 bytes over 0.2 s gives 2,500,000 bytes/s.
+								AverageSpeed = deltaTicks/timeDiff;
+								deltaTicks=0;
+								lastTicks = nowTicks;
+								diffTicks = lastTicks+UPDATESPEEDTICK;
+								if(IsProvider)
 								{
-									Process=BytesReceived*factor;
-									double timeDiff = (nowTicks-lastTicks) * FACTOR;
-									// Bytes since the last refresh divided by elapsed seconds;
-									// 500,000 bytes over 0.2 s gives 2,500,000 bytes/s.
-									AverageSpeed = deltaTicks/timeDiff;
-									deltaTicks=0;
-									lastTicks = nowTicks;
-									diffTicks = lastTicks+UPDATESPEEDTICK;
-									if(IsProvider)
-									{
-										RightTip = Utils.ByteLengthDesc(AverageSpeed)+"/s";
-									}
+									RightTip = Utils.ByteLengthDesc(AverageSpeed)+"/s";
 								}
 							}
-							// A connection closed early can end the loop as the end of the body does.
-							if(BytesReceived<TotalLength)
-							{
-								throw new IOException($"{Url}: {BytesReceived} of {TotalLength} bytes received");
-							}
-							// Reached only when the whole body was read.
-							Process=1;
-							LeftTip="Download finish";
-							RightTip=string.Empty;
-							#endregion
 						}
+						// A connection closed early can end the loop as the end of the body does.
+						if(BytesReceived<TotalLength)
+						{
+							throw new IOException($"{Url}: {BytesReceived} of {TotalLength} bytes received");
+						}
+						// Reached only when the whole body was read.
+						Process=1;
+						LeftTip="Download finish";
+						RightTip=string.Empty;
 					}
 					finally
 					{
