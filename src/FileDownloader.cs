@@ -21,7 +21,7 @@ namespace AOODownloader.UpdateUtils
 		/// <summary>
 		/// Turns ticks into seconds; 2,000,000 ticks times 1e-7 is 0.2 s.
 		/// </summary>
-		private const double  FACTOR = 0.0000001f;
+		private const double  SECONDS_PER_TICK = 0.0000001f;
 
 		public string Url { get; private set; }
 		public string FilePath { get; private set; }
@@ -112,7 +112,7 @@ namespace AOODownloader.UpdateUtils
 							if(nowTicks>diffTicks)
 							{
 								Process=BytesReceived*factor;
-								double timeDiff = (nowTicks-lastTicks) * FACTOR;
+								double timeDiff = (nowTicks-lastTicks) * SECONDS_PER_TICK;
 								// Bytes since the last refresh divided by elapsed seconds;
 								// 500,000 bytes over 0.2 s gives 2,500,000 bytes/s.
 								AverageSpeed = deltaTicks/timeDiff;

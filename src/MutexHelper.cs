@@ -54,10 +54,10 @@ namespace AOODownloader.UpdateUtils
                 }
                 else if (DialogResult.Ignore == result)
                 {
-                    var processs = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(UpdateManager.ChannelConstants.ExeName));
-                    if (null != processs && 0 < processs.Length)
+                    var processes = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(UpdateManager.ChannelConstants.ExeName));
+                    if (null != processes && 0 < processes.Length)
                     {
-                        Traversals.Traversal(processs, (process) => { process.Kill(); });
+                        Traversals.Traversal(processes, (process) => { process.Kill(); });
                     }
                 }
                 running = UpdateGameMutex();

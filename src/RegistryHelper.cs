@@ -160,18 +160,18 @@ namespace AOODownloader.UpdateUtils
         [Obsolete]
         public static string ReadGlobalValue(string keyName)
         {
-            RegistryKey hkml = null;
+            RegistryKey currentUser = null;
             RegistryKey software = null;
             RegistryKey target = null;
             try
             {
-                hkml = Registry.CurrentUser;
-                if (null == hkml)
+                currentUser = Registry.CurrentUser;
+                if (null == currentUser)
                 {
                     return string.Empty;
                 }
 
-                software = hkml.OpenSubKey("SOFTWARE", true);
+                software = currentUser.OpenSubKey("SOFTWARE", true);
                 if (null == software)
                 {
                     return string.Empty;
@@ -194,7 +194,7 @@ namespace AOODownloader.UpdateUtils
             {
                 SafeDispose(target);
                 SafeDispose(software);
-                SafeDispose(hkml);
+                SafeDispose(currentUser);
             }
         }
     }

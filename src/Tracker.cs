@@ -152,13 +152,13 @@ namespace AOODownloader.UpdateUtils
             Dictionary<string, string> data = new Dictionary<string, string>();
             if (!string.IsNullOrEmpty(messages))
             {
-                string[] ss = messages.Split(new char[] { ',' });
-                int length = ss.Length / 2;
+                string[] items = messages.Split(new char[] { ',' });
+                int length = items.Length / 2;
                 for (int i = 0; i < length; ++i)
                 {
-                    if (data.ContainsKey(ss[i * 2]))
+                    if (data.ContainsKey(items[i * 2]))
                         continue;
-                    data.Add(ss[i * 2], ss[i * 2 + 1]);
+                    data.Add(items[i * 2], items[i * 2 + 1]);
                 }
             }
             EnqueueMessage(name, data);

@@ -21,7 +21,7 @@ namespace AOODownloader.UpdateUtils
         {
             _onFinish = onFinish;
 
-            bool savePattern = false;
+            bool needSave = false;
             // 兼容旧版
             if (string.IsNullOrEmpty(LocalData.Read("GCLID")))
             {
@@ -29,7 +29,7 @@ namespace AOODownloader.UpdateUtils
                 if (!string.IsNullOrEmpty(code))
                 {
                     LocalData.Write("GCLID", code);
-                    savePattern = true;
+                    needSave = true;
                 }
             }
             if (string.IsNullOrEmpty(LocalData.Read("DIRECTORY")))
@@ -41,11 +41,11 @@ namespace AOODownloader.UpdateUtils
                     if (Directory.Exists(folderPath))
                     {
                         LocalData.Write("DIRECTORY", folderPath);
-                        savePattern = true;
+                        needSave = true;
                     }
                 }
             }
-            if (savePattern)
+            if (needSave)
                 LocalData.Save();
 
             Task.Run(UpdateFlow).ContinueWith((flow) =>

@@ -87,7 +87,7 @@ namespace AOODownloader.UpdateUtils
                 }
                 else
                 {
-                    UIProvider.Log($"[{nameof(ZipDecompressor)}.ReadZipInfo] zip file {ZipPath} not exist");
+                    UIProvider.Log($"[{nameof(ZipDecompressor)}.{nameof(ReadSize)}] zip file {ZipPath} not exist");
                 }
             }
             finally
@@ -131,7 +131,7 @@ namespace AOODownloader.UpdateUtils
                 if (0 < TotalSize && File.Exists(ZipPath))
                 {
                     long fileCount = 0;
-                    long compressedSize = 0;
+                    long writtenSize = 0;
 
                     var widthReciprocal = 1f / TotalSize;
                     using (var fs = File.Open(ZipPath, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -192,10 +192,10 @@ namespace AOODownloader.UpdateUtils
                                         file.Write(bytes, 0, bytesRead);
 
                                         // 计数
-                                        compressedSize += bytesRead;
+                                        writtenSize += bytesRead;
 
                                         // 刷新进度
-                                        Process = compressedSize * widthReciprocal;
+                                        Process = writtenSize * widthReciprocal;
                                     }
                                     file.Flush();
                                     file.Close();

@@ -82,7 +82,7 @@ namespace AOODownloader.UpdateUtils
                 }
                 else
                 {
-                    UIProvider.Log($"[{nameof(ZipDecompressor)}.ReadZipInfo] zip file {ZipPath} not exist");
+                    UIProvider.Log($"[{nameof(ZipDecompressorMT)}.{nameof(ReadSize)}] zip file {ZipPath} not exist");
                 }
             }
             finally
