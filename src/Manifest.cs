@@ -19,7 +19,7 @@ namespace AOODownloader.UpdateUtils
             /// <summary>
             /// Files in both versions whose content differs.
             /// </summary>
-            public List<string> New_in_newversion { get; } = new List<string>();
+            public List<string> Changed { get; } = new List<string>();
         }
 
         public Dictionary<string, string> HashDict { get; private set; }
@@ -66,7 +66,7 @@ namespace AOODownloader.UpdateUtils
                 }
                 else if (!string.Equals(pair.Value, localHash, StringComparison.OrdinalIgnoreCase))
                 {
-                    difference.New_in_newversion.Add(pair.Key);
+                    difference.Changed.Add(pair.Key);
                 }
             }
             return difference;

@@ -125,7 +125,7 @@ namespace AOODownloader.UpdateUtils
                 message += "," + extData;
             }
 
-            PostData2(eventName, message);
+            PostPairs(eventName, message);
         }
 
         public static void PostData(string name, string value)
@@ -146,7 +146,7 @@ namespace AOODownloader.UpdateUtils
         /// Messages are comma-separated key,value pairs. An odd trailing item is dropped, and a
         /// repeated key keeps its first value. For example, "time,2.50,a" gives {time: 2.50}.
         /// </summary>
-        public static void PostData2(string name, string messages)
+        public static void PostPairs(string name, string messages)
         {
             UIProvider.Log("Tracker " + name + " : " + messages);
             Dictionary<string, string> data = new Dictionary<string, string>();
@@ -164,7 +164,7 @@ namespace AOODownloader.UpdateUtils
             EnqueueMessage(name, data);
         }
 
-        public static void PostData3(string name, Dictionary<string, string> messages)
+        public static void PostDictionary(string name, Dictionary<string, string> messages)
         {
             // The log text is only built when logging is available.
             if (UIProvider.LogAvailable)

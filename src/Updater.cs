@@ -55,12 +55,12 @@ namespace AOODownloader.UpdateUtils
             Manifest localManifest;
             Manifest.Create(_localRoot, out localManifest);
             var diff = Manifest.CompareManifest(_packageManifest, localManifest);
-            UIProvider.Log($"[{nameof(Updater)}.{nameof(UpdateExisting)}] manifestDiff:\nnew files:\n{string.Join("\n", diff.New)}new files:\n{string.Join("\n", diff.New_in_newversion)}");
+            UIProvider.Log($"[{nameof(Updater)}.{nameof(UpdateExisting)}] manifestDiff:\nnew files:\n{string.Join("\n", diff.New)}new files:\n{string.Join("\n", diff.Changed)}");
 
             var patchFiles = new List<string>();
             var patchNames = new List<string>();
             var newFiles = new List<string>();
-            Traversals.Traversal(diff.New_in_newversion, (file) =>
+            Traversals.Traversal(diff.Changed, (file) =>
             {
                 var patchName = localManifest[file] + "_" + _packageManifest[file];
                 if (FileCache.IsFileCached(_packageManifest[file]) ||

@@ -18,7 +18,7 @@ namespace AOODownloader.Tests
             {
                 Tracker.Init(url, "shot7");
                 Tracker.SetUserID("user9");
-                Tracker.PostData2("login", "time,2.50,a,1,odd");
+                Tracker.PostPairs("login", "time,2.50,a,1,odd");
 
                 var failed = await Answer(listener, HttpStatusCode.InternalServerError, "try again");
                 var retried = await Answer(listener, HttpStatusCode.OK, "ok");
