@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Windows.Forms;
-
 namespace AOODownloader.UpdateUtils
 {
     public enum HttpHelperStatus
