@@ -34,7 +34,7 @@ namespace AOODownloader.UpdateUtils
                     return;
                 }
 
-                UIProvider.Log($"[Updater.DownloadNew] file {file} needDownload");
+                UIProvider.Log($"[{nameof(FileDownloaderMT)}] file {file} needDownload");
                 this._files.Enqueue(file);
             });
         }
