@@ -53,7 +53,7 @@ namespace AOODownloader.UpdateUtils
             Manifest localManifest;
             Manifest.Create(_localRoot, out localManifest);
             var diff = Manifest.CompareManifest(_packageManifest, localManifest);
-            UIProvider.Log($"[{nameof(Updater)}.{nameof(UpdateExisting)}] manifestDiff:\nnew files:\n{string.Join("\n", diff.New)}new files:\n{string.Join("\n", diff.Changed)}");
+            UIProvider.Log($"[{nameof(Updater)}.{nameof(UpdateExisting)}] manifestDiff:\nnew files:\n{string.Join("\n", diff.New)}changed files:\n{string.Join("\n", diff.Changed)}");
 
             var patchFiles = new List<string>();
             var patchNames = new List<string>();
