@@ -50,14 +50,7 @@ namespace AOODownloader.UpdateUtils
             Task.Run(UpdateFlow).ContinueWith((flow) =>
             {
                 UIProvider.Log($"[{nameof(UpdateManager)}.{nameof(UpdateFlow)}] failed: {flow.Exception.GetBaseException()}");
-                System.Windows.Forms.MessageBox.Show(
-                    $"Updating failed: {flow.Exception.GetBaseException().Message}",
-                    "Age of Origins Updater",
-                    System.Windows.Forms.MessageBoxButtons.OK,
-                    System.Windows.Forms.MessageBoxIcon.Error,
-                    System.Windows.Forms.MessageBoxDefaultButton.Button1,
-                    System.Windows.Forms.MessageBoxOptions.DefaultDesktopOnly,
-                    false);
+                ShowError($"Updating failed: {flow.Exception.GetBaseException().Message}", System.Windows.Forms.MessageBoxButtons.OK);
                 Environment.Exit(1);
             }, TaskContinuationOptions.OnlyOnFaulted);
         }
@@ -140,14 +133,7 @@ namespace AOODownloader.UpdateUtils
                 await runner.Query();
                 if (null == runner.SucceedQuery)
                 {
-                    var result = System.Windows.Forms.MessageBox.Show(
-                        "Connecting to server failed, retry?",
-                        "Age of Origins Updater",
-                        System.Windows.Forms.MessageBoxButtons.RetryCancel,
-                        System.Windows.Forms.MessageBoxIcon.Error,
-                        System.Windows.Forms.MessageBoxDefaultButton.Button1,
-                        System.Windows.Forms.MessageBoxOptions.DefaultDesktopOnly,
-                        false);
+                    var result = ShowError("Connecting to server failed, retry?", System.Windows.Forms.MessageBoxButtons.RetryCancel);
                     if (System.Windows.Forms.DialogResult.Retry != result)
                     {
                         Environment.Exit(0);
@@ -157,6 +143,18 @@ namespace AOODownloader.UpdateUtils
 
             SSOUrl = runner.SucceedQuery.RawUrl;
             CDNUrl = runner.SucceedQuery.ResultObject.url.TrimEnd('/') + "/hybrid29";
+        }
+
+        private static System.Windows.Forms.DialogResult ShowError(string text, System.Windows.Forms.MessageBoxButtons buttons)
+        {
+            return System.Windows.Forms.MessageBox.Show(
+                text,
+                "Age of Origins Updater",
+                buttons,
+                System.Windows.Forms.MessageBoxIcon.Error,
+                System.Windows.Forms.MessageBoxDefaultButton.Button1,
+                System.Windows.Forms.MessageBoxOptions.DefaultDesktopOnly,
+                false);
         }
 
         public static void Cleanup()
